@@ -308,11 +308,16 @@ namespace ElveLia
         }
     }
 
+    interface IUpdateTransport
+    {
+        Task<UpdateResponse> OpenAsync(Uri uri, CancellationToken token);
+    }
+
     sealed class HttpUpdateTransport : IUpdateTransport
     {
         public async Task<UpdateResponse> OpenAsync(Uri uri, CancellationToken token)
         {
-            if (uri.Scheme != Uri.UriSchemeHttps || uri.Host != "updates.example" ||
+            if (uri.Scheme != Uri.UriSchemeHttps || uri.Host != "vendor.example" ||
                 uri.Port != 443 || !string.IsNullOrEmpty(uri.UserInfo) ||
                 !string.IsNullOrEmpty(uri.Query) || !string.IsNullOrEmpty(uri.Fragment) ||
                 !uri.AbsolutePath.StartsWith("/downloads/elvelia/", StringComparison.Ordinal))
