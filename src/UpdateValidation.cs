@@ -339,7 +339,12 @@ namespace ElveLia
             var registration = token.Register(request.Abort);
             try
             {
-                var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false);
+                HttpWebResponse response;
+                using (var headers = new CancellationTokenSource(request.Timeout))
+                using (headers.Token.Register(request.Abort))
+                {
+                    response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false);
+                }
                 Stream body = response.GetResponseStream();
                 int status = (int)response.StatusCode;
                 long? length = response.ContentLength < 0 ? (long?)null : response.ContentLength;
