@@ -103,7 +103,7 @@ public sealed class UpdateClient : IDisposable {
             using (var timeout = LinkedTimeout(cancellationToken, downloadTimeoutMs)) {
                 var requested = new Uri(DownloadRoot + update.FileName);
                 using (UpdateResponse response = await transport.OpenAsync(requested, timeout.Token).ConfigureAwait(false)) {
-                    ValidateResponse(response, requested, 64L * 1024 * 1024, update.Size);
+                    ValidateResponse(response, requested, SignedUpdate.MaximumSize, update.Size);
                     string updateDirectory = Path.Combine(cacheDirectory, Guid.NewGuid().ToString("N"));
                     Directory.CreateDirectory(updateDirectory);
                     string finalFile = Path.Combine(updateDirectory, update.FileName);

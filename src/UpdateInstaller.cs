@@ -34,8 +34,7 @@ namespace ElveLia {
             File.Copy(verified.InstallerPath, Path.Combine(job, verified.FileName), false);
             File.WriteAllText(Path.Combine(job, "release.json"), verified.EnvelopeJson, new UTF8Encoding(false));
             using (Process current = Process.GetCurrentProcess()) {
-                InstallTicket ticket;
-                ticket = new InstallTicket {
+                InstallTicket ticket = new InstallTicket {
                     ParentId = current.Id,
                     ParentStartTicks = current.StartTime.ToUniversalTime().Ticks,
                     InstallDirectory = verified.InstallDirectory,
@@ -176,7 +175,7 @@ namespace ElveLia {
             while (MarkerExists(name)) {
                 ThrowIfCancelled(job);
                 if (elapsed.ElapsedMilliseconds >= timeoutMs) throw new TimeoutException("Aguarde o elveLia concluir a restauração e tente atualizar novamente.");
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
             }
         }
         private static string ReadBounded(string path, int maxBytes) {
