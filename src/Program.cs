@@ -23,7 +23,7 @@ namespace ElveLia
             // Guardião: espera o processo do elveLia terminar e então recupera o estado pendente.
             if (args.Length == 3 && args[0] == "--guardian")
             {
-                using (Mutex guardianUpdateMutex = new Mutex(
+                using (Mutex guardianMutex = new Mutex(
                     false,
                     "Local\\ElveLia-Guardian-" + Environment.UserName))
                 {
